@@ -47,6 +47,7 @@ namespace InstallMe
 
 		public MainWindow()
 		{
+			InitializeComponent();
 			var args = Environment.GetCommandLineArgs();
 			foreach(var a in args)
 			{
