@@ -40,21 +40,21 @@ namespace InstallMe
                 // A full name such as "MahApps.Metro, Version=..., Culture=neutral" becomes
                 // "MahApps.Metro", and then "MahApps_Metro" below. This form is only used by the
                 // two skip checks.
-                string appName = args.Name.Contains(',') ? args.Name.Substring(0, args.Name.IndexOf(',')) : args.Name.Replace(".dll", "");
-                appName = appName.Replace(".", "_");
+                string assemblyName = args.Name.Contains(',') ? args.Name.Substring(0, args.Name.IndexOf(',')) : args.Name.Replace(".dll", "");
+                assemblyName = assemblyName.Replace(".", "_");
                 // Requests for satellite resource assemblies get null, so the runtime falls back
                 // to its own handling.
-                if (appName.EndsWith("_resources")) return null;
-                if (appName.ToLower().Contains("presentationframework")) return null;
+                if (assemblyName.EndsWith("_resources")) return null;
+                if (assemblyName.ToLower().Contains("presentationframework")) return null;
                 // An embedded resource is named with the default namespace plus the file name, for
                 // example "InstallMe.MahApps.Metro.dll".
-                string tocResource = "InstallMe." + new AssemblyName(args.Name).Name + ".dll";
-                using (Stream tocStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(tocResource))
+                string resourceName = "InstallMe." + new AssemblyName(args.Name).Name + ".dll";
+                using (Stream resourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName))
                 {
                     // Returning null lets the runtime report the normal load failure.
-                    if (tocStream == null) return null;
-                    byte[] block = new byte[tocStream.Length];
-                    tocStream.Read(block, 0, block.Length);
+                    if (resourceStream == null) return null;
+                    byte[] block = new byte[resourceStream.Length];
+                    resourceStream.Read(block, 0, block.Length);
                     return Assembly.Load(block);
                 }
             });
