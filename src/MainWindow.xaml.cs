@@ -295,7 +295,7 @@ namespace InstallMe
 			{
 				try
 				{
-					if(app.ProcessName.ToLower().Contains(AppName.ToLower()) && !app.ProcessName.ToLower().Contains("studio".ToLower()))
+					if(app.ProcessName.ToLower().Contains(AppName.ToLower()) && !app.ProcessName.ToLower().Contains("studio"))
 					{
 						app.Kill();
 						app.WaitForExit(1000);
